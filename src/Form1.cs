@@ -348,7 +348,7 @@ namespace fwupgrdtool
          toolTip1.SetToolTip(button1, resources.GetString("StartAction"));
          this.helpProvider1.HelpNamespace = Application.StartupPath + "\\"+GetType().Namespace+".chm";
          this.openFileDialog1.Filter = resources.GetString ("OpenDialogFilter");
-         this.openFileDialog1.InitialDirectory = Application.ExecutablePath; 
+         this.openFileDialog1.InitialDirectory = Application.StartupPath; 
       }
       public bool updateProgressBar(int steps)
       {
@@ -362,8 +362,10 @@ namespace fwupgrdtool
          fileStream.Read(scl, 0, SCL_SIZE);
          // The image header stores the chunk size big-endian at offset 20 of the 338-byte header,
          // so it is byte-swapped to host order. For example, bytes 00 00 10 00 give 4096, and the
-         // data buffer then holds 4096 + 512 = 4608 bytes read after the header.
+         // data buffer then holds 4096 + 512 = 4608 bytes read after the header. A size below 0
+         // or past the file's end is cut to the bytes the file holds; the chip then rejects it.
          MaxChunkSize =System.Net.IPAddress.NetworkToHostOrder(BitConverter.ToInt32(scl,IMAGESIZE_OFFSET));
+         MaxChunkSize = (int)Math.Max(0, Math.Min(MaxChunkSize, fileStream.Length - SCL_SIZE));
          byte[] ImageData = new byte[MaxChunkSize + MAXCHUNK_DEFAULT];
          fileStream.Read(ImageData, 0, MaxChunkSize + MAXCHUNK_DEFAULT);
          fileStream.Close();
@@ -959,9 +961,14 @@ namespace fwupgrdtool
                      mgtObj.InvokeMethod("Reboot", null, null);
                   }
                }
+               else if (clMode)
+               {
+                  mssg = new ASCIIEncoding().GetBytes(resources.GetString ("NoPrivilege")+'\n');
+                  Console.OpenStandardOutput ().Write (mssg, 0, mssg.Length);
+               }
                else
                {
-                  MessageBox.Show ("NoPrivilege");
+                  MessageBox.Show (resources.GetString ("NoPrivilege"), resources.GetString ("AppTitle"), MessageBoxButtons.OK);
                }
             }
             Application.Exit ();
