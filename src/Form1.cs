@@ -329,7 +329,7 @@ namespace fwupgrdtool
          }
          UpdateUI() ;
          updater1 = new updater();     
-         updater1.Delegerer += new updater.DelegatEn(this.updateProgressBar);     
+         updater1.Progress += new updater.ProgressHandler(this.updateProgressBar);     
          // Adds an item with flags 0xA00 and then an About entry with id 1234. WndProc matches
          // that id to open Form2.
          AppendMenu(GetSystemMenu(this.Handle, false), 0xA00, 0, null);

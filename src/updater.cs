@@ -5,9 +5,9 @@ namespace fwupgrdtool
 {
     public class updater
     {
-        public delegate bool DelegatEn(int steps);
+        public delegate bool ProgressHandler(int steps);
 
-		public event DelegatEn Delegerer;
+		public event ProgressHandler Progress;
 
         public updater()
         {
@@ -17,7 +17,7 @@ namespace fwupgrdtool
         public void updaterThread() {
 			// Subscribers run synchronously on the calling thread; their returned bool is
 			// discarded.
-			Delegerer(0);
+			Progress(0);
         }
     }
 }
