@@ -356,18 +356,18 @@ namespace fwupgrdtool
          int result;
          byte[] scl = new byte[SCL_SIZE];
          byte[] pWord = new byte[TCPA_HASH_SIZE];
-         int MaxChunkSize;
+         int ImageSize;
          System.IO.FileStream fileStream;
          fileStream = File.OpenRead(this.textBox2.Text);
          fileStream.Read(scl, 0, SCL_SIZE);
-         // The image header stores the chunk size big-endian at offset 20 of the 338-byte header,
+         // The image header stores the image size big-endian at offset 20 of the 338-byte header,
          // so it is byte-swapped to host order. For example, bytes 00 00 10 00 give 4096, and the
          // data buffer then holds 4096 + 512 = 4608 bytes read after the header. A size below 0
          // or past the file's end is cut to the bytes the file holds; the chip then rejects it.
-         MaxChunkSize =System.Net.IPAddress.NetworkToHostOrder(BitConverter.ToInt32(scl,IMAGESIZE_OFFSET));
-         MaxChunkSize = (int)Math.Max(0, Math.Min(MaxChunkSize, fileStream.Length - SCL_SIZE));
-         byte[] ImageData = new byte[MaxChunkSize + MAXCHUNK_DEFAULT];
-         fileStream.Read(ImageData, 0, MaxChunkSize + MAXCHUNK_DEFAULT);
+         ImageSize =System.Net.IPAddress.NetworkToHostOrder(BitConverter.ToInt32(scl,IMAGESIZE_OFFSET));
+         ImageSize = (int)Math.Max(0, Math.Min(ImageSize, fileStream.Length - SCL_SIZE));
+         byte[] ImageData = new byte[ImageSize + MAXCHUNK_DEFAULT];
+         fileStream.Read(ImageData, 0, ImageSize + MAXCHUNK_DEFAULT);
          fileStream.Close();
          SHA1 sha = new SHA1CryptoServiceProvider();
          // The first attempt hashes the password as UTF-16 (UnicodeEncoding) into a 20-byte SHA-1
@@ -378,14 +378,14 @@ namespace fwupgrdtool
             messageText = new ASCIIEncoding().GetBytes(resources.GetString ("FWProgress")+"\n");
             Console.OpenStandardOutput ().Write (messageText, 0, messageText.Length);
          }
-         result = TPMUpgradeFirmware (pWord, scl, ImageData, MaxChunkSize);
+         result = TPMUpgradeFirmware (pWord, scl, ImageData, ImageSize);
          if (result == AUTH_FAILURE)
          {
             bool bDoneCharOPPresent=false;
             // This retry hashes the same text as ASCII, one byte per character, so a digest built
             // from single-byte text can still match.
             pWord = sha.ComputeHash(new ASCIIEncoding().GetBytes(this.textBox1.Text));
-            result = TPMUpgradeFirmware (pWord, scl, ImageData, MaxChunkSize);    
+            result = TPMUpgradeFirmware (pWord, scl, ImageData, ImageSize);    
             if (tpmlib.usedDll == DLLName && result == AUTH_FAILURE)
             {
                if (!(this.textBox1.Text.EndsWith ("\0")))
@@ -394,7 +394,7 @@ namespace fwupgrdtool
                   // the user already typed it, before hashing again.
                   pWord = sha.ComputeHash(new UnicodeEncoding().GetBytes(this.textBox1.Text + '\0'));
                   bDoneCharOPPresent = true;
-                  result = TPMUpgradeFirmware (pWord, scl, ImageData, MaxChunkSize);
+                  result = TPMUpgradeFirmware (pWord, scl, ImageData, ImageSize);
                }
                //Check whether active dll is TBS and that u havent already typed it in the SHA calc 
                if (tpmlib.usedDll == DLLName && result == AUTH_FAILURE)
@@ -404,7 +404,7 @@ namespace fwupgrdtool
                   if (bDoneCharOPPresent)//Do hashing using normal ASCII encoding with '\0' character
                   {
                      pWord = sha.ComputeHash(new ASCIIEncoding().GetBytes(this.textBox1.Text + '\0'));
-                     result = TPMUpgradeFirmware (pWord, scl, ImageData, MaxChunkSize);
+                     result = TPMUpgradeFirmware (pWord, scl, ImageData, ImageSize);
                   }
                }           
             }

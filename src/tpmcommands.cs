@@ -63,10 +63,10 @@ namespace fwupgrdtool
 
       /// <summary>
       /// Sends the SCL header (start, owner-authorised when upgradeInfo byte 3 has 0x02), the
-      /// image in blocks of the chip's max chunk size, then complete. MaxChunkSize is the image
-      /// size read from the SCL.
+      /// image (ImageSize bytes, read from the SCL) in blocks of the chip's max chunk size, then
+      /// complete.
       /// </summary>
-      public int TPMUpgradeFirmware(byte[] pWord, byte[] scl, byte[] ImageData, int MaxChunkSize)
+      public int TPMUpgradeFirmware(byte[] pWord, byte[] scl, byte[] ImageData, int ImageSize)
       {
          byte[] rsp = new byte[TCPA_DATA_OFFSET + 64];
          int chunk = (upgradeInfo[MAXCHUNK_OFFSET] << 8) | upgradeInfo[MAXCHUNK_OFFSET + 1];
@@ -112,10 +112,10 @@ namespace fwupgrdtool
             TransmitCommand(terminate, terminate.Length, TPM_TAG_RQU_COMMAND, TPM_ORD_Terminate_Handle, rsp);
          }
          if (!clMode)
-            progressBar1.Maximum = MaxChunkSize;
-         for (int offset = 0; result == 0 && offset < MaxChunkSize; offset += chunk)
+            progressBar1.Maximum = ImageSize;
+         for (int offset = 0; result == 0 && offset < ImageSize; offset += chunk)
          {
-            int size = Math.Min(chunk, MaxChunkSize - offset);
+            int size = Math.Min(chunk, ImageSize - offset);
             upgradeUpdateCmd[TCPA_DATA_OFFSET] = 3;
             upgradeUpdateCmd[TCPA_DATA_OFFSET + 1] = (byte)(size >> 8);
             upgradeUpdateCmd[TCPA_DATA_OFFSET + 2] = (byte)size;
