@@ -381,7 +381,7 @@ namespace fwupgrdtool
          result = TPMUpgradeFirmware (pWord, scl, ImageData, ImageSize);
          if (result == AUTH_FAILURE)
          {
-            bool bDoneCharOPPresent=false;
+            bool bNullCharTried=false;
             // This retry hashes the same text as ASCII, one byte per character, so a digest built
             // from single-byte text can still match.
             pWord = sha.ComputeHash(new ASCIIEncoding().GetBytes(this.textBox1.Text));
@@ -393,7 +393,7 @@ namespace fwupgrdtool
                   // This is only reached on tbs.dll. It appends '\0' to the UTF-16 text, unless
                   // the user already typed it, before hashing again.
                   pWord = sha.ComputeHash(new UnicodeEncoding().GetBytes(this.textBox1.Text + '\0'));
-                  bDoneCharOPPresent = true;
+                  bNullCharTried = true;
                   result = TPMUpgradeFirmware (pWord, scl, ImageData, ImageSize);
                }
                //Check whether active dll is TBS and that u havent already typed it in the SHA calc 
@@ -401,7 +401,7 @@ namespace fwupgrdtool
                {
                   // ASCII with a trailing '\0' is tried only when the UTF-16 '\0' attempt ran. A
                   // password that already ended in '\0' never reaches this fourth attempt.
-                  if (bDoneCharOPPresent)//Do hashing using normal ASCII encoding with '\0' character
+                  if (bNullCharTried)//Do hashing using normal ASCII encoding with '\0' character
                   {
                      pWord = sha.ComputeHash(new ASCIIEncoding().GetBytes(this.textBox1.Text + '\0'));
                      result = TPMUpgradeFirmware (pWord, scl, ImageData, ImageSize);
