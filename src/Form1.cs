@@ -81,9 +81,9 @@ namespace fwupgrdtool
       {
          private static IntPtr lContext;
          /// <summary>
-         /// The default equals NODLL, so Main can tell that no driver file was found.
+         /// The default NODLL lets Main tell that no driver file was found.
          /// </summary>
-         private static string lusedDLL = "no.dll";
+         private static string lusedDLL = Form1.NODLL;
          [System.Runtime.InteropServices.DllImport("tbs.dll")]
          unsafe public static extern int Tbsip_Submit_Command(IntPtr Context, uint locality, uint priority,   
             [MarshalAs(UnmanagedType.LPArray)]byte[] input, uint inlen, [MarshalAs(UnmanagedType.LPArray)] byte[] output, uint* outLen);      
@@ -91,7 +91,7 @@ namespace fwupgrdtool
          unsafe public static extern uint Tbsi_Context_Create(uint* lParams, ref IntPtr context);      
          [System.Runtime.InteropServices.DllImport("tbs.dll")]
          public static extern uint Tbsip_Context_Close(IntPtr context);
-         unsafe public static string usedDll
+         public static string usedDll
          {
             get { return lusedDLL;}
             set { lusedDLL = value;}
