@@ -255,8 +255,6 @@ namespace fwupgrdtool
          // part, [2] attributes. With Pack = 1 that gives 4 + 12 = 16 bytes, matching one
          // TOKEN_PRIVILEGES entry.
          tp.Privileges = new int [3];
-         TOKEN_PRIVILEGES tp2 = new TOKEN_PRIVILEGES();
-         tp2.Privileges = new int [3];
          LUID luidSE = new LUID();
 
          tp.PrivilegeCount = 1;
@@ -291,9 +289,6 @@ namespace fwupgrdtool
                      if (Marshal.GetLastWin32Error() == 0)
                         bRetVal = true;
                   }
-                  TOKEN_PRIVILEGES tp1 = (TOKEN_PRIVILEGES) 
-                     Marshal.PtrToStructure(ptrStruct,
-                           typeof(TOKEN_PRIVILEGES));
                   Marshal.FreeHGlobal(ptrStruct);
                }
             }
@@ -651,7 +646,7 @@ namespace fwupgrdtool
          }
          if (args.Length == 1 && (args [0] == ("/?") || args [0] == ("/h")))
          {
-            string strLine="123";
+            string strLine;
             // help.txt is opened relative to the current directory, and every line is written with
             // a leading CRLF.
             System.IO.TextReader inFile = new StreamReader ("help.txt");
