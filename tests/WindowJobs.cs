@@ -26,11 +26,19 @@ namespace fwupgrdtool.Tests
          main.Start();
       }
 
+      /// <summary>The open forms; the program's thread may change the list while it is read.</summary>
+      static Form[] OpenForms()
+      {
+         while (true)
+            try { return Application.OpenForms.Cast<Form>().ToArray(); }
+            catch (InvalidOperationException) { }
+      }
+
       static Form WaitForm(string typeName)
       {
          for (int i = 0; i < 300; i++)
          {
-            Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == typeName && f.IsHandleCreated && f.Visible);
+            Form form = OpenForms().FirstOrDefault(f => f.GetType().Name == typeName && f.IsHandleCreated && f.Visible);
             if (form != null)
                return form;
             Thread.Sleep(100);
@@ -51,7 +59,7 @@ namespace fwupgrdtool.Tests
       {
          Form box = WaitForm("MessageBoxForm");
          box.BeginInvoke((Action)(() => box.DialogResult = result));
-         for (int i = 0; i < 100 && Application.OpenForms.Cast<Form>().Any(f => f == box || !f.Enabled); i++)
+         for (int i = 0; i < 100 && OpenForms().Any(f => f == box || !f.Enabled); i++)
             Thread.Sleep(100);
          return Field<string>(box, "msgbox_text");
       }
@@ -77,7 +85,7 @@ namespace fwupgrdtool.Tests
 
       public void Dispose()
       {
-         foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+         foreach (Form form in OpenForms())
             form.BeginInvoke((Action)form.Close);
          Assert.True(main.Join(20000));
       }
